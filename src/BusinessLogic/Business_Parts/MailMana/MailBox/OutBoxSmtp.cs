@@ -1,0 +1,108 @@
+using System;
+using System.Net.Mail;
+using System.Transactions;
+using System.Data.Common;
+using System.Configuration;
+using System.Collections.Generic;
+
+namespace MailManager.MailBox
+{
+     public class Smtp : OutBox
+    {
+        public override List<Recipient.Data> Send()
+        {
+            List<Recipient.Data> tempRecipientData = new List<Recipient.Data>();
+            try
+            {
+                MailMessage mailMessage = new MailMessage();
+                mailMessage.From = new MailAddress(Mail.From);
+
+                mailMessage.Subject = Mail.Subject;
+                mailMessage.Body = Mail.Body;
+
+                foreach (MailManager.Recipient.Data data in Mail.To)
+                {
+                    tempRecipientData.Add(data);
+                    mailMessage.To.Add(data.EMail);
+
+                }
+                foreach (MailManager.Recipient.Data data1 in Mail.CC)
+                {
+                    tempRecipientData.Add(data1);
+                    mailMessage.CC.Add(data1.EMail);
+
+                }
+                foreach (MailManager.Recipient.Data data2 in Mail.BCC)
+                {
+                    tempRecipientData.Add(data2);
+                    mailMessage.Bcc.Add(data2.EMail);
+
+                }
+
+                foreach (Attachment data3 in Mail.attachmentList)
+                {
+                    string path = ConfigurationManager.AppSettings["Attachments"].ToString();
+                    path = path + data3.Name;
+                    path = path.Replace("\\\\", "\\");
+                    System.Net.Mail.Attachment item = new System.Net.Mail.Attachment(path);
+                    mailMessage.Attachments.Add(item);
+                }
+                SmtpClient smtp = new SmtpClient();
+                smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
+                mailMessage.IsBodyHtml = true;
+
+                string TimeOutSMTP = ConfigurationManager.AppSettings["SMTPTimeOut"].ToString();
+                smtp.Timeout = Convert.ToInt32(TimeOutSMTP);
+                smtp.Send(mailMessage);
+            }
+            catch (SmtpFailedRecipientsException sfre)
+            {
+                foreach (SmtpFailedRecipientException sfr1 in sfre.InnerExceptions)
+                {
+                    MailManager.Recipient.Data recipientException = new Recipient.Data();
+                    recipientException.EMail = sfr1.FailedRecipient.TrimStart('<').TrimEnd('>');
+
+                    foreach (MailManager.Recipient.Data item in tempRecipientData)
+                    {
+                        if (item.EMail == recipientException.EMail)
+                        {
+                            item.FailedReason = sfr1.Message;
+                        }
+                    }
+                }
+                Server.WriteToLogFile(sfre.ToString());
+            }
+            catch (SmtpFailedRecipientException sfre)
+            {
+                MailManager.Recipient.Data recipientException = new Recipient.Data();
+                recipientException.EMail = sfre.FailedRecipient.TrimStart('<').TrimEnd('>');
+                foreach (MailManager.Recipient.Data item in tempRecipientData)
+                {
+                    if (item.EMail == recipientException.EMail)
+                    {
+                        item.FailedReason = sfre.Message;
+                    }
+                }
+                Server.WriteToLogFile(sfre.ToString());
+            }
+            catch (SmtpException se)
+            {
+                foreach (MailManager.Recipient.Data item in tempRecipientData)
+                {
+                    item.FailedReason = se.Message;
+                }
+                Server.WriteToLogFile(se.ToString());
+            }
+            catch (Exception ex)
+            {
+                foreach (MailManager.Recipient.Data item in tempRecipientData)
+                {
+                        item.FailedReason = ex.Message;
+                    
+                }
+                Server.WriteToLogFile(ex.ToString());
+            }
+            return tempRecipientData;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace MailManager
+{
+    public class Reference
+    {
+        public Reference()
+        {
+        }
+    }
+}
