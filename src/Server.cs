@@ -158,7 +158,7 @@ namespace MailManager
         /// </summary>
         /// <param name="type">Recipient.Type</param>
         /// <returns>List of Recipient</returns>
-        public virtual List<Data> GetRecipients(Recipient.Type type)
+        public virtual List<Recipient.Data> GetRecipients(Recipient.Type type)
         {
             //Fetch From the database
             return dataAccess.GetRecipients(type);
@@ -233,7 +233,7 @@ namespace MailManager
                     outBox.Mail = data;
 
                     //Create new List of Recipients to process
-                    List<Data> recipients = new List<Data>();
+                    List<Recipient.Data> recipients = new List<Recipient.Data>();
 
                     //Send Mail
                     recipients = outBox.Send();
@@ -242,7 +242,7 @@ namespace MailManager
 
                     //Initialize to store the Successfull attempt
                     int successfulAttemptCount = 0;
-                    foreach (Data recipient in recipients)
+                    foreach (Recipient.Data recipient in recipients)
                     {
                         //Initialize to verify the Status
                         string status_val = string.Empty;
@@ -302,6 +302,18 @@ namespace MailManager
         public List<Mail> GetQueueStatus(string status)
         {
             List<Mail> result = new List<Mail>();
+            try
+            {
+                //open the database connection
+                dataAccess.OpenConnection();
+
+                result = dataAccess.CheckQueue(status);
+            }
+            finally
+            {
+                //close the database connection
+                dataAccess.CloseConnection();
+            }
             return result;
         }
 
@@ -311,7 +323,8 @@ namespace MailManager
         /// <returns>List of Mails to be notified</returns>
         public List<Mail> GetFailureReport()
         {
-            List<Mail> toNotify = new List<Mail>();
+            //Every Recipient has one attempt, so a FAILED one has reached its maximum.
+            List<Mail> toNotify = GetQueueStatus(Status.FAILED.ToString());
             return toNotify;
         }
 
