@@ -49,6 +49,7 @@ start_site() {
     fastcgi-mono-server4 --socket=tcp:127.0.0.1:9000 --applications=/MailManagement:"$ROOT/example" \
         >"$DATA/Logs/fastcgi.log" 2>&1 &
     nginx -c "$ROOT/example/nginx.conf" -p "$DATA/"
+    until (exec 3<>/dev/tcp/127.0.0.1/9000) 2>/dev/null; do sleep 1; done
 }
 
 stop_site() {

@@ -47,7 +47,7 @@ namespace MailManager.UserControl
             dtAttachments.Columns.Add("Attachment Time");
             dtAttachments.Columns.Add("File Path");
             dtAttachments.Columns.Add("fileSize");
-            dtAttachments.Columns.Add("Content");
+            dtAttachments.Columns.Add("Content", typeof(byte[]));
             this.ViewState["dtAttachments"] = dtAttachments;
             this.ViewState["INC"] = 1;
         }
@@ -60,7 +60,7 @@ namespace MailManager.UserControl
                 {
                    CreatedBy = 1,
                    Date = DateTime.Now.ToString("dd-MMM-yyyy"),
-                   Mail =
+                   Mail = new MailBox.Mail
                    {
                       From = txtFromAddrress.Text.ToString(),
                       Subject = txtSubject.Text.ToString(),
@@ -75,6 +75,9 @@ namespace MailManager.UserControl
             string CC = txtCC.Text.ToString();
             string TrimCC = CC.TrimEnd(',');
             string[] CCMail = TrimCC.Split(',');
+
+                d.Mail.To = ToRecipients(ToMail);
+                d.Mail.CC = ToRecipients(CCMail);
                 
                 d.Mail.Status = "Pending";
                 dtAttachments = (DataTable)this.ViewState["dtAttachments"];
@@ -94,6 +97,19 @@ namespace MailManager.UserControl
             ClearData();
             lblUCEmailErrMsg.Text = "Success";
             lblUCEmailErrMsg.Visible = true;
+        }
+
+        private List<Recipient.Data> ToRecipients(string[] mails)
+        {
+            List<Recipient.Data> recipients = new List<Recipient.Data>();
+            foreach (string mail in mails)
+            {
+                if (!string.IsNullOrEmpty(mail.Trim()))
+                {
+                    recipients.Add(new Recipient.Data { EMail = mail.Trim() });
+                }
+            }
+            return recipients;
         }
 
         private void ClearData()

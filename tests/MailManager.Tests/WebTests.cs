@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace MailManager.Tests
+{
+    /// <summary>
+    /// Drives the SendEmail control in the example site (run.sh starts it) as a browser posts its form.
+    /// </summary>
+    public class WebTests
+    {
+        private static readonly string SiteUrl = ConfigurationManager.AppSettings["SiteUrl"];
+        private readonly HttpClient client = new HttpClient();
+        private string page;
+
+        private Dictionary<string, string> Form()
+        {
+            return Regex.Matches(page, "<input[^>]*type=\"hidden\"[^>]*>").Cast<Match>().ToDictionary(
+                input => Regex.Match(input.Value, "name=\"([^\"]*)\"").Groups[1].Value,
+                input => WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value));
+        }
+
+        private void Post(Dictionary<string, string> form, string fileName = null, string fileText = null)
+        {
+            MultipartFormDataContent content = new MultipartFormDataContent();
+            foreach (KeyValuePair<string, string> field in form)
+            {
+                content.Add(new StringContent(field.Value), field.Key);
+            }
+            if (fileName != null)
+            {
+                content.Add(new ByteArrayContent(Encoding.ASCII.GetBytes(fileText)), "SendEmail1$flAttachments", fileName);
+            }
+            HttpResponseMessage response = client.PostAsync(SiteUrl, content).Result;
+            page = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, page);
+        }
+
+        private string Send(string subject)
+        {
+            Dictionary<string, string> form = Form();
+            form["SendEmail1$txtFromAddrress"] = "sender@example.com";
+            form["SendEmail1$txtToAddress"] = "first@example.com,second@example.com,";
+            form["SendEmail1$txtCC"] = "";
+            form["SendEmail1$txtSubject"] = subject;
+            form["SendEmail1$txtMessage"] = "Hello";
+            form["SendEmail1$btnEmailToParty"] = "Send";
+            Post(form);
+            return Db.Query("SELECT email_header_id FROM mail_header WHERE subject = '" + subject + "'").Rows[0][0].ToString();
+        }
+
+        [Fact]
+        public void Send_QueuesTheMailFromTheFields()
+        {
+            page = client.GetStringAsync(SiteUrl).Result;
+            string subject = Guid.NewGuid().ToString();
+
+            string id = Send(subject);
+
+            Assert.Contains(">Success</span>", page);
+            Assert.Equal("first@example.com,TO|second@example.com,TO", string.Join("|", Db.Query(
+                "SELECT recipients_mailid, recipient_type FROM mail_recipient WHERE email_header_id = " + id + " ORDER BY recipientsid").Rows
+                .Cast<System.Data.DataRow>().Select(row => row[0] + "," + row[1])));
+        }
+
+        [Fact]
+        public void Upload_ListsTheFileAndSendsItWithTheMail()
+        {
+            page = client.GetStringAsync(SiteUrl).Result;
+            Dictionary<string, string> form = Form();
+            form["SendEmail1$imgFileAttach1.x"] = "1";
+            form["SendEmail1$imgFileAttach1.y"] = "1";
+            Post(form);
+            Assert.Contains("SendEmail1$flAttachments", page);
+
+            form = Form();
+            form["SendEmail1$btnUpload"] = "Upload";
+            Post(form, "notes.txt", "notes for the mail");
+            Assert.Contains("<td>18.0 bytes</td>", page);
+            form = Form();
+            form["SendEmail1$btnUpload"] = "Upload";
+            Post(form, "notes.txt", "notes again");
+            Assert.Contains("alert('This file you have already in attachment.')", page);
+            Assert.Single(Regex.Matches(page, "<td>18.0 bytes</td>").Cast<Match>());
+
+            string link = WebUtility.HtmlDecode(Regex.Match(page, "href=\"(/MailManagement/Download.ashx[^\"]*)\"").Groups[1].Value);
+            Assert.Equal("notes for the mail", client.GetStringAsync(new Uri(new Uri(SiteUrl), link)).Result);
+
+            string id = Send(Guid.NewGuid().ToString());
+
+            Assert.Equal("notes.txt,notes for the mail", string.Join("|", Db.Query(
+                "SELECT attachment_name, convert_from(attached_content, 'UTF8') FROM mail_attachment WHERE email_header_id = " + id).Rows
+                .Cast<System.Data.DataRow>().Select(row => row[0] + "," + row[1])));
+        }
+    }
+}
