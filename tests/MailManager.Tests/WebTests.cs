@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace MailManager.Tests
@@ -26,7 +27,7 @@ namespace MailManager.Tests
                 input => WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value));
         }
 
-        private void Post(Dictionary<string, string> form, string fileName = null, string fileText = null)
+        private async Task Post(Dictionary<string, string> form, string fileName = null, string fileText = null)
         {
             MultipartFormDataContent content = new MultipartFormDataContent();
             foreach (KeyValuePair<string, string> field in form)
@@ -37,12 +38,12 @@ namespace MailManager.Tests
             {
                 content.Add(new ByteArrayContent(Encoding.ASCII.GetBytes(fileText)), "SendEmail1$flAttachments", fileName);
             }
-            HttpResponseMessage response = client.PostAsync(SiteUrl, content).Result;
-            page = response.Content.ReadAsStringAsync().Result;
+            HttpResponseMessage response = await client.PostAsync(SiteUrl, content);
+            page = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, page);
         }
 
-        private string Send(string subject)
+        private async Task<string> Send(string subject)
         {
             Dictionary<string, string> form = Form();
             form["SendEmail1$txtFromAddrress"] = "sender@example.com";
@@ -51,17 +52,17 @@ namespace MailManager.Tests
             form["SendEmail1$txtSubject"] = subject;
             form["SendEmail1$txtMessage"] = "Hello";
             form["SendEmail1$btnEmailToParty"] = "Send";
-            Post(form);
+            await Post(form);
             return Db.Query("SELECT email_header_id FROM mail_header WHERE subject = '" + subject + "'").Rows[0][0].ToString();
         }
 
         [Fact]
-        public void Send_QueuesTheMailFromTheFields()
+        public async Task Send_QueuesTheMailFromTheFields()
         {
-            page = client.GetStringAsync(SiteUrl).Result;
+            page = await client.GetStringAsync(SiteUrl);
             string subject = Guid.NewGuid().ToString();
 
-            string id = Send(subject);
+            string id = await Send(subject);
 
             Assert.Contains(">Success</span>", page);
             Assert.Equal("first@example.com,TO|second@example.com,TO", string.Join("|", Db.Query(
@@ -70,29 +71,38 @@ namespace MailManager.Tests
         }
 
         [Fact]
-        public void Upload_ListsTheFileAndSendsItWithTheMail()
+        public async Task Upload_ListsTheFileAndSendsItWithTheMail()
         {
-            page = client.GetStringAsync(SiteUrl).Result;
+            page = await client.GetStringAsync(SiteUrl);
             Dictionary<string, string> form = Form();
             form["SendEmail1$imgFileAttach1.x"] = "1";
             form["SendEmail1$imgFileAttach1.y"] = "1";
-            Post(form);
+            await Post(form);
             Assert.Contains("SendEmail1$flAttachments", page);
 
             form = Form();
             form["SendEmail1$btnUpload"] = "Upload";
-            Post(form, "notes.txt", "notes for the mail");
+            await Post(form, "notes.txt", "notes for the mail");
             Assert.Contains("<td>18.0 bytes</td>", page);
             form = Form();
             form["SendEmail1$btnUpload"] = "Upload";
-            Post(form, "notes.txt", "notes again");
+            await Post(form, "notes.txt", "notes again");
             Assert.Contains("alert('This file you have already in attachment.')", page);
             Assert.Single(Regex.Matches(page, "<td>18.0 bytes</td>").Cast<Match>());
 
             string link = WebUtility.HtmlDecode(Regex.Match(page, "href=\"(/MailManagement/Download.ashx[^\"]*)\"").Groups[1].Value);
-            Assert.Equal("notes for the mail", client.GetStringAsync(new Uri(new Uri(SiteUrl), link)).Result);
+            Assert.Equal("notes for the mail", await client.GetStringAsync(new Uri(new Uri(SiteUrl), link)));
 
-            string id = Send(Guid.NewGuid().ToString());
+            form = Form();
+            form["SendEmail1$btnUpload"] = "Upload";
+            await Post(form, "extra.txt", "extra");
+            Assert.Contains("extra.txt", page);
+            form = Form();
+            form["__EVENTTARGET"] = Regex.Matches(page, @"SendEmail1\$gvFileUpload\$ctl\d+\$lnkDelete").Cast<Match>().Last().Value;
+            await Post(form);
+            Assert.DoesNotContain("extra.txt", page);
+
+            string id = await Send(Guid.NewGuid().ToString());
 
             Assert.Equal("notes.txt,notes for the mail", string.Join("|", Db.Query(
                 "SELECT attachment_name, convert_from(attached_content, 'UTF8') FROM mail_attachment WHERE email_header_id = " + id).Rows
