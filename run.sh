@@ -15,6 +15,7 @@ install_packages() {
     /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || missing+=(python3-aiosmtpd)
     command -v nginx >/dev/null || missing+=(nginx-light)
     command -v fastcgi-mono-server4 >/dev/null || missing+=(mono-fastcgi-server4)
+    command -v curl >/dev/null || missing+=(curl)
     if [ ${#missing[@]} -gt 0 ]; then
         apt-get update -qq
         DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
@@ -49,12 +50,16 @@ start_site() {
     fastcgi-mono-server4 --socket=tcp:127.0.0.1:9000 --applications=/MailManagement:"$ROOT/example" \
         >"$DATA/Logs/fastcgi.log" 2>&1 &
     nginx -c "$ROOT/example/nginx.conf" -p "$DATA/"
-    until (exec 3<>/dev/tcp/127.0.0.1/9000) 2>/dev/null; do sleep 1; done
+    for _ in $(seq 60); do
+        curl -sf -o /dev/null http://127.0.0.1:8080/MailManagement/ && break
+        sleep 1
+    done
 }
 
 stop_site() {
     nginx -c "$ROOT/example/nginx.conf" -p "$DATA/" -s stop 2>/dev/null || true
     pkill -f fastcgi-mono-server4 || true
+    while pgrep -f fastcgi-mono-server4 >/dev/null; do sleep 1; done
 }
 
 install_packages
