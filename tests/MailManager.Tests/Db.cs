@@ -1,5 +1,6 @@
 using System.Configuration;
 using System.Data;
+using System.Linq;
 using Npgsql;
 using Xunit;
 
@@ -22,6 +23,14 @@ namespace MailManager.Tests
                 table.Load(new NpgsqlCommand(sql, conn).ExecuteReader());
                 return table;
             }
+        }
+
+        /// <summary>
+        /// The rows of a query as text: columns joined by ',', rows by '|'.
+        /// </summary>
+        public static string Rows(string sql)
+        {
+            return string.Join("|", Query(sql).Rows.Cast<DataRow>().Select(row => string.Join(",", row.ItemArray)));
         }
 
         public static void Clear()

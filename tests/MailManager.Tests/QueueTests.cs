@@ -18,11 +18,6 @@ namespace MailManager.Tests
             return data;
         }
 
-        private static string Rows(string sql)
-        {
-            return string.Join("|", Db.Query(sql).Rows.Cast<DataRow>().Select(row => string.Join(",", row.ItemArray)));
-        }
-
         [Fact]
         public void SendToOutBox_SavesHeaderRecipientsAndAttachment()
         {
@@ -33,10 +28,10 @@ namespace MailManager.Tests
 
             Assert.Equal("Mail saved in outbox.", new Server(data).SendToOutBox());
 
-            Assert.Equal("sender@example.com,Report,<p>Report</p>,2026-12-11", Rows("SELECT from_email_id, subject, message_body, to_char(creation_date, 'YYYY-MM-DD') FROM mail_header"));
+            Assert.Equal("sender@example.com,Report,<p>Report</p>,2026-12-11", Db.Rows("SELECT from_email_id, subject, message_body, to_char(creation_date, 'YYYY-MM-DD') FROM mail_header"));
             Assert.Equal("to@example.com,TO,PENDING|cc@example.com,CC,PENDING",
-                Rows("SELECT recipients_mailid, recipient_type, r.status FROM mail_recipient r JOIN mail_header h USING (email_header_id) ORDER BY recipientsid"));
-            Assert.Equal("report.txt,report", Rows("SELECT attachment_name, convert_from(attached_content, 'UTF8') FROM mail_attachment JOIN mail_header USING (email_header_id)"));
+                Db.Rows("SELECT recipients_mailid, recipient_type, r.status FROM mail_recipient r JOIN mail_header h USING (email_header_id) ORDER BY recipientsid"));
+            Assert.Equal("report.txt,report", Db.Rows("SELECT attachment_name, convert_from(attached_content, 'UTF8') FROM mail_attachment JOIN mail_header USING (email_header_id)"));
             Assert.Equal("report", File.ReadAllText("/tmp/MailManager/Attachments/report.txt"));
         }
 
@@ -47,7 +42,7 @@ namespace MailManager.Tests
 
             Assert.Equal("Please pass the valid information to send mail.", new Server(null).SendToOutBox());
             Assert.Equal("No recipient added", new Server(NewMail()).SendToOutBox());
-            Assert.Equal("0", Rows("SELECT count(*) FROM mail_header"));
+            Assert.Equal("0", Db.Rows("SELECT count(*) FROM mail_header"));
         }
 
         [Fact]
@@ -59,7 +54,7 @@ namespace MailManager.Tests
 
             Assert.Equal("Unable to save mail to outbox", new Server(data).SendToOutBox());
 
-            Assert.StartsWith("SaveInQueue,Attachment name is not valid: ../escape.txt", Rows("SELECT method_name, err_desc FROM sec_app_err_instance"));
+            Assert.StartsWith("SaveInQueue,Attachment name is not valid: ../escape.txt", Db.Rows("SELECT method_name, err_desc FROM sec_app_err_instance"));
             Assert.False(File.Exists("/tmp/MailManager/escape.txt"));
         }
 
@@ -79,9 +74,9 @@ namespace MailManager.Tests
             Assert.Equal("Mail saved in outbox.", server.SendToOutBox());
 
             Assert.Equal("noreply@example.com,Welcome,<p>Hello Ann</p><table border=1 cellpadding=5  style='border-collapse:collapse;'><tr><th style='font:bold'>Item</th></tr><tr><td>Book</td></tr></table><br/>",
-                Rows("SELECT from_email_id, subject, message_body FROM mail_header"));
+                Db.Rows("SELECT from_email_id, subject, message_body FROM mail_header"));
             Assert.Equal("a@example.com,TO|b@example.com,TO|c@example.com,TO|d@example.com,CC",
-                Rows("SELECT recipients_mailid, recipient_type FROM mail_recipient ORDER BY recipientsid"));
+                Db.Rows("SELECT recipients_mailid, recipient_type FROM mail_recipient ORDER BY recipientsid"));
         }
     }
 }

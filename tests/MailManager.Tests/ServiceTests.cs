@@ -25,8 +25,7 @@ namespace MailManager.Tests
 
         private static string Statuses()
         {
-            return string.Join("|", Db.Query("SELECT status, failure_message FROM mail_recipient ORDER BY recipientsid").Rows
-                .Cast<System.Data.DataRow>().Select(row => string.Join(",", row.ItemArray)));
+            return Db.Rows("SELECT status, failure_message FROM mail_recipient ORDER BY recipientsid");
         }
 
         /// <summary>

@@ -65,9 +65,8 @@ namespace MailManager.Tests
             string id = await Send(subject);
 
             Assert.Contains(">Success</span>", page);
-            Assert.Equal("first@example.com,TO|second@example.com,TO", string.Join("|", Db.Query(
-                "SELECT recipients_mailid, recipient_type FROM mail_recipient WHERE email_header_id = " + id + " ORDER BY recipientsid").Rows
-                .Cast<System.Data.DataRow>().Select(row => row[0] + "," + row[1])));
+            Assert.Equal("first@example.com,TO|second@example.com,TO", Db.Rows(
+                "SELECT recipients_mailid, recipient_type FROM mail_recipient WHERE email_header_id = " + id + " ORDER BY recipientsid"));
         }
 
         [Fact]
@@ -104,9 +103,8 @@ namespace MailManager.Tests
 
             string id = await Send(Guid.NewGuid().ToString());
 
-            Assert.Equal("notes.txt,notes for the mail", string.Join("|", Db.Query(
-                "SELECT attachment_name, convert_from(attached_content, 'UTF8') FROM mail_attachment WHERE email_header_id = " + id).Rows
-                .Cast<System.Data.DataRow>().Select(row => row[0] + "," + row[1])));
+            Assert.Equal("notes.txt,notes for the mail", Db.Rows(
+                "SELECT attachment_name, convert_from(attached_content, 'UTF8') FROM mail_attachment WHERE email_header_id = " + id));
         }
     }
 }
