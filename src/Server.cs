@@ -127,6 +127,9 @@ namespace MailManager
                 string validationStatus = ValidateMail();
                 if (!string.IsNullOrEmpty(validationStatus))
                 {
+                    //close the database connection
+                    dataAccess.CloseConnection();
+
                     //Looks like some properties are missing. Return not valid
                     return validationStatus;
                 }
@@ -148,6 +151,9 @@ namespace MailManager
                 //Data not valid
                 return "Unable to save mail to outbox";
             }
+            //close the database connection
+            dataAccess.CloseConnection();
+
             //Unable to validate data
             return "Please pass the valid information to send mail.";
         }

@@ -3,7 +3,9 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using MailManager.MailBox;
+using Npgsql;
 using Xunit;
 
 namespace MailManager.Tests
@@ -43,6 +45,11 @@ namespace MailManager.Tests
             Assert.Equal("Please pass the valid information to send mail.", new Server(null).SendToOutBox());
             Assert.Equal("No recipient added", new Server(NewMail()).SendToOutBox());
             Assert.Equal("0", Db.Rows("SELECT count(*) FROM mail_header"));
+
+            // Both closed their connection: none of the tests' connections is left once the pool lets go of the idle ones.
+            NpgsqlConnection.ClearAllPools();
+            Thread.Sleep(200);
+            Assert.Equal("0", Db.Rows("SELECT count(*) FROM pg_stat_activity WHERE application_name = 'MailManager.Tests' AND pid <> pg_backend_pid()"));
         }
 
         [Fact]

@@ -104,6 +104,8 @@ namespace MailManager.Tests
 
             server.Process("PENDING");
 
+            // The attachment file was let go at once: it can be written again.
+            File.WriteAllText("/tmp/MailManager/Attachments/invoice.txt", "invoice");
             Assert.Matches("^FAILED,.+[|]FAILED,.+$", Statuses());
             Assert.Equal("to@example.com", server.GetFailureReport().Single().To.First().EMail);
         }

@@ -43,17 +43,31 @@ namespace MailManager.Tests
             Assert.True(response.IsSuccessStatusCode, page);
         }
 
-        private async Task<string> Send(string subject)
+        private async Task Upload(string fileName, string fileText)
+        {
+            Dictionary<string, string> form = Form();
+            form["SendEmail1$btnUpload"] = "Upload";
+            await Post(form, fileName, fileText);
+        }
+
+        private async Task Delete(string fileName)
+        {
+            Dictionary<string, string> form = Form();
+            form["__EVENTTARGET"] = Regex.Match(page, fileName + @"</span>[\s\S]*?(SendEmail1\$gvFileUpload\$ctl\d+\$lnkDelete)").Groups[1].Value;
+            await Post(form);
+        }
+
+        private async Task<string> Send(string subject, string to = "first@example.com,second@example.com,")
         {
             Dictionary<string, string> form = Form();
             form["SendEmail1$txtFromAddrress"] = "sender@example.com";
-            form["SendEmail1$txtToAddress"] = "first@example.com,second@example.com,";
+            form["SendEmail1$txtToAddress"] = to;
             form["SendEmail1$txtCC"] = "";
             form["SendEmail1$txtSubject"] = subject;
             form["SendEmail1$txtMessage"] = "Hello";
             form["SendEmail1$btnEmailToParty"] = "Send";
             await Post(form);
-            return Db.Query("SELECT email_header_id FROM mail_header WHERE subject = '" + subject + "'").Rows[0][0].ToString();
+            return Db.Rows("SELECT email_header_id FROM mail_header WHERE subject = '" + subject + "'");
         }
 
         [Fact]
@@ -62,6 +76,8 @@ namespace MailManager.Tests
             page = await client.GetStringAsync(SiteUrl);
             string subject = Guid.NewGuid().ToString();
 
+            Assert.Equal("", await Send(subject, ","));
+            Assert.Contains(">No recipient added</span>", page);
             string id = await Send(subject);
 
             Assert.Contains(">Success</span>", page);
@@ -79,31 +95,30 @@ namespace MailManager.Tests
             await Post(form);
             Assert.Contains("SendEmail1$flAttachments", page);
 
-            form = Form();
-            form["SendEmail1$btnUpload"] = "Upload";
-            await Post(form, "notes.txt", "notes for the mail");
+            await Upload("notes.txt", "notes for the mail");
             Assert.Contains("<td>18.0 bytes</td>", page);
-            form = Form();
-            form["SendEmail1$btnUpload"] = "Upload";
-            await Post(form, "notes.txt", "notes again");
+            await Upload("notes.txt", "notes again");
             Assert.Contains("alert('This file you have already in attachment.')", page);
             Assert.Single(Regex.Matches(page, "<td>18.0 bytes</td>").Cast<Match>());
 
             string link = WebUtility.HtmlDecode(Regex.Match(page, "href=\"(/MailManagement/Download.ashx[^\"]*)\"").Groups[1].Value);
             Assert.Equal("notes for the mail", await client.GetStringAsync(new Uri(new Uri(SiteUrl), link)));
 
-            form = Form();
-            form["SendEmail1$btnUpload"] = "Upload";
-            await Post(form, "extra.txt", "extra");
-            Assert.Contains("extra.txt", page);
-            form = Form();
-            form["__EVENTTARGET"] = Regex.Matches(page, @"SendEmail1\$gvFileUpload\$ctl\d+\$lnkDelete").Cast<Match>().Last().Value;
-            await Post(form);
-            Assert.DoesNotContain("extra.txt", page);
+            await Upload("shell.aspx", "<%@ Page Language=\"C#\" %>");
+            Assert.Contains("alert('This file type is not allowed in attachment.')", page);
+            Assert.DoesNotContain("shell.aspx", page);
+
+            // Deleting an earlier row leaves no serial number twice, so Delete removes its own row.
+            await Upload("extra.txt", "extra");
+            await Delete("notes.txt");
+            await Upload("last.txt", "last");
+            await Delete("last.txt");
+            Assert.DoesNotContain("last.txt", page);
+            Assert.Contains(">extra.txt</span>", page);
 
             string id = await Send(Guid.NewGuid().ToString());
 
-            Assert.Equal("notes.txt,notes for the mail", Db.Rows(
+            Assert.Equal("extra.txt,extra", Db.Rows(
                 "SELECT attachment_name, convert_from(attached_content, 'UTF8') FROM mail_attachment WHERE email_header_id = " + id));
         }
     }

@@ -66,21 +66,17 @@ namespace MailManager
         /// <param name="oParamValue"></param>
         public void CreateInParameter(string sParamName, object oParamValue)
         {
-            using (OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.Varchar2))
-            {
-                oraParam.Value = oParamValue;
-                oracleParameterArray.Add(oraParam);
-            }
+            OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.Varchar2);
+            oraParam.Value = oParamValue;
+            oracleParameterArray.Add(oraParam);
         }
 
         ////Works like for Display in SP if it not a Display means It assign null values for Display
         public void CreateOutParameter(string sParamName, object oParamValue)
         {
-            using (OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.Varchar2, 500))
-            {
-                oraParam.Direction = ParameterDirection.Output;
-                oracleParameterArray.Add(oraParam);
-            }
+            OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.Varchar2, 500);
+            oraParam.Direction = ParameterDirection.Output;
+            oracleParameterArray.Add(oraParam);
         }
         /// <summary>
         /// Adds an output ref cursor parameter.
@@ -89,19 +85,15 @@ namespace MailManager
         /// <param name="oParamValue"></param>
         public void CreateCursorParameter(string sParamName, object oParamValue)
         {
-            using (OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.RefCursor, ParameterDirection.Output))
-            {
-                oracleParameterArray.Add(oraParam);
-            }
+            OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.RefCursor, ParameterDirection.Output);
+            oracleParameterArray.Add(oraParam);
         }
 
         public void CreateParameter_BLOB(string sParamName, byte[] oParamValue)
         {
-            using (OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.Blob))
-            {
-                oraParam.Value = oParamValue;
-                oracleParameterArray.Add(oraParam);
-            }
+            OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.Blob);
+            oraParam.Value = oParamValue;
+            oracleParameterArray.Add(oraParam);
 
         }
 
@@ -113,11 +105,9 @@ namespace MailManager
         public void CreateParameter_CLOB(string sParamName, object oParamValue)
         {
 
-            using (OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.Clob))
-            {
-                oraParam.Value = oParamValue;
-                oracleParameterArray.Add(oraParam);
-            }
+            OracleParameter oraParam = new OracleParameter(sParamName, OracleDbType.Clob);
+            oraParam.Value = oParamValue;
+            oracleParameterArray.Add(oraParam);
         }
 
         /// <summary>

@@ -12,9 +12,10 @@ namespace MailManager.MailBox
         public override List<Recipient.Data> Send()
         {
             List<Recipient.Data> tempRecipientData = new List<Recipient.Data>();
+            MailMessage mailMessage = new MailMessage();
+            SmtpClient smtp = null;
             try
             {
-                MailMessage mailMessage = new MailMessage();
                 mailMessage.From = new MailAddress(Mail.From);
 
                 mailMessage.Subject = Mail.Subject;
@@ -47,7 +48,7 @@ namespace MailManager.MailBox
                     System.Net.Mail.Attachment item = new System.Net.Mail.Attachment(path);
                     mailMessage.Attachments.Add(item);
                 }
-                SmtpClient smtp = new SmtpClient();
+                smtp = new SmtpClient();
                 smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
                 mailMessage.IsBodyHtml = true;
 
@@ -101,6 +102,16 @@ namespace MailManager.MailBox
                     
                 }
                 Server.WriteToLogFile(ex.ToString());
+            }
+            finally
+            {
+                //release the attachment files (Mono's MailMessage.Dispose leaves them open), the message and the client
+                mailMessage.Attachments.Dispose();
+                mailMessage.Dispose();
+                if (smtp != null)
+                {
+                    smtp.Dispose();
+                }
             }
             return tempRecipientData;
         }

@@ -14,6 +14,8 @@ namespace MailManager.UserControl
     {
         private DataTable dtAttachments;
         private int INC;
+        //File types that the web server runs; they are not taken as attachments, since the upload is saved in the site folder
+        private static readonly string[] ServerScriptTypes = { "asp", "aspx", "asmx", "ashx", "axd", "cshtml", "vbhtml", "rem", "soap", "svc", "xamlx" };
         
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -92,7 +94,13 @@ namespace MailManager.UserControl
                 }
                 d.Mail.attachmentList = attachments;
                 Server server = new Server(d);
-                server.SendToOutBox();
+                string result = server.SendToOutBox();
+                if (result != "Mail saved in outbox.")
+                {
+                    lblUCEmailErrMsg.Text = result;
+                    lblUCEmailErrMsg.Visible = true;
+                    return;
+                }
                 
             ClearData();
             lblUCEmailErrMsg.Text = "Success";
@@ -158,6 +166,11 @@ namespace MailManager.UserControl
                         if (File.Exists(dtAttachments.Rows[i]["File Path"].ToString()))
                         {
                             File.Delete(dtAttachments.Rows[i]["File Path"].ToString());
+                        }
+                        //the rows after it move up one serial number, as INC does
+                        for (int j = i + 1; j < dtAttachments.Rows.Count; j++)
+                        {
+                            dtAttachments.Rows[j]["SNo"] = Convert.ToInt32(dtAttachments.Rows[j]["SNo"]) - 1;
                         }
                         dtAttachments.Rows[i].Delete();
                         dtAttachments.AcceptChanges();
@@ -291,14 +304,18 @@ namespace MailManager.UserControl
             string FileName = Path.GetFileName(flAttachments.PostedFile.FileName);
             FileName = FileName.Replace(" ", "");
 
-            string[] FileExt = FileName.Split('.');
+            string[] FileExt = FileName.TrimEnd('.').Split('.');
 
             //Getting file Full path
             string FilePath = Request.PhysicalApplicationPath + "ReportExport\\" + FileName;
 
             if (flAttachments.HasFile)
             {
-                if (dtAttachments.Rows.Count > 0)
+                if (Array.IndexOf(ServerScriptTypes, FileExt[FileExt.Length - 1].ToLower()) >= 0)
+                {
+                    ScriptManager.RegisterClientScriptBlock(this, this.GetType(), "alertMessage", "alert('This file type is not allowed in attachment.')", true);
+                }
+                else if (dtAttachments.Rows.Count > 0)
                 {
                     for (int i = 0; i < dtAttachments.Rows.Count; i++)
                     {
