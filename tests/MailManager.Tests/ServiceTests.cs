@@ -108,6 +108,14 @@ namespace MailManager.Tests
             File.WriteAllText("/tmp/MailManager/Attachments/invoice.txt", "invoice");
             Assert.Matches("^FAILED,.+[|]FAILED,.+$", Statuses());
             Assert.Equal("to@example.com", server.GetFailureReport().Single().To.First().EMail);
+
+            // A From that is no address fails the recipients too, and does not leave them PENDING.
+            Db.Clear();
+            Data data = QueueTests.NewMail("to@example.com");
+            data.Mail.From = "sender";
+            new Server(data).SendToOutBox();
+            server.Process("PENDING");
+            Assert.Matches("^FAILED,.+$", Statuses());
         }
     }
 }

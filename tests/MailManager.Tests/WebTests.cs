@@ -120,6 +120,10 @@ namespace MailManager.Tests
 
             Assert.Equal("extra.txt,extra", Db.Rows(
                 "SELECT attachment_name, convert_from(attached_content, 'UTF8') FROM mail_attachment WHERE email_header_id = " + id));
+
+            // The next mail starts its attachments from the first serial number again.
+            await Upload("next.txt", "next");
+            Assert.Contains("lblSno_0\">2</span>", page);
         }
     }
 }

@@ -16,8 +16,6 @@ namespace MailManager.MailBox
             SmtpClient smtp = null;
             try
             {
-                mailMessage.From = new MailAddress(Mail.From);
-
                 mailMessage.Subject = Mail.Subject;
                 mailMessage.Body = Mail.Body;
 
@@ -39,6 +37,8 @@ namespace MailManager.MailBox
                     mailMessage.Bcc.Add(data2.EMail);
 
                 }
+                //the recipients are listed first, so that a From which is no address fails each of them
+                mailMessage.From = new MailAddress(Mail.From);
 
                 foreach (Attachment data3 in Mail.attachmentList)
                 {

@@ -124,6 +124,7 @@ namespace MailManager.UserControl
         {
             dtAttachments.Clear();
             this.ViewState["dtAttachments"] = dtAttachments;
+            this.ViewState["INC"] = 1;
             txtFromAddrress.Text = string.Empty;
             txtToAddress.Text = string.Empty;
             txtCC.Text = string.Empty;
