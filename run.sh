@@ -43,7 +43,7 @@ build() {
     dotnet build tests/MailManager.Tests -v q -nologo
     mkdir -p example/bin
     cp src/bin/Debug/net48/*.dll example/bin/
-    cp src/PresentationLogic/AppCode/BusinessParts/UC/SendEmail.ascx example/
+    cp src/UserControl/SendEmail.ascx example/
 }
 
 start_site() {
