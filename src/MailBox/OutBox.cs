@@ -16,7 +16,7 @@ namespace MailManager.MailBox
             {
                 return "No recipient added";
             }
-            return string.Empty; ;
+            return string.Empty;
         }
 
 

@@ -11,7 +11,7 @@ namespace MailManager.MailBox
     {
         public override List<Recipient.Data> Send()
         {
-            List<Recipient.Data> tempRecipientData = new List<Recipient.Data>();
+            List<Recipient.Data> recipients = new List<Recipient.Data>();
             MailMessage mailMessage = new MailMessage();
             SmtpClient smtp = null;
             try
@@ -21,29 +21,29 @@ namespace MailManager.MailBox
 
                 foreach (MailManager.Recipient.Data data in Mail.To)
                 {
-                    tempRecipientData.Add(data);
+                    recipients.Add(data);
                     mailMessage.To.Add(data.EMail);
 
                 }
-                foreach (MailManager.Recipient.Data data1 in Mail.CC)
+                foreach (MailManager.Recipient.Data data in Mail.CC)
                 {
-                    tempRecipientData.Add(data1);
-                    mailMessage.CC.Add(data1.EMail);
+                    recipients.Add(data);
+                    mailMessage.CC.Add(data.EMail);
 
                 }
-                foreach (MailManager.Recipient.Data data2 in Mail.BCC)
+                foreach (MailManager.Recipient.Data data in Mail.BCC)
                 {
-                    tempRecipientData.Add(data2);
-                    mailMessage.Bcc.Add(data2.EMail);
+                    recipients.Add(data);
+                    mailMessage.Bcc.Add(data.EMail);
 
                 }
                 //the recipients are listed first, so that a From which is no address fails each of them
                 mailMessage.From = new MailAddress(Mail.From);
 
-                foreach (Attachment data3 in Mail.attachmentList)
+                foreach (Attachment attachment in Mail.attachmentList)
                 {
                     string path = ConfigurationManager.AppSettings["Attachments"].ToString();
-                    path = path + data3.Name;
+                    path = path + attachment.Name;
                     path = path.Replace("\\\\", "\\");
                     System.Net.Mail.Attachment item = new System.Net.Mail.Attachment(path);
                     mailMessage.Attachments.Add(item);
@@ -58,16 +58,16 @@ namespace MailManager.MailBox
             }
             catch (SmtpFailedRecipientsException sfre)
             {
-                foreach (SmtpFailedRecipientException sfr1 in sfre.InnerExceptions)
+                foreach (SmtpFailedRecipientException sfr in sfre.InnerExceptions)
                 {
-                    MailManager.Recipient.Data recipientException = new Recipient.Data();
-                    recipientException.EMail = sfr1.FailedRecipient.TrimStart('<').TrimEnd('>');
+                    MailManager.Recipient.Data failedRecipient = new Recipient.Data();
+                    failedRecipient.EMail = sfr.FailedRecipient.TrimStart('<').TrimEnd('>');
 
-                    foreach (MailManager.Recipient.Data item in tempRecipientData)
+                    foreach (MailManager.Recipient.Data item in recipients)
                     {
-                        if (item.EMail == recipientException.EMail)
+                        if (item.EMail == failedRecipient.EMail)
                         {
-                            item.FailedReason = sfr1.Message;
+                            item.FailedReason = sfr.Message;
                         }
                     }
                 }
@@ -75,11 +75,11 @@ namespace MailManager.MailBox
             }
             catch (SmtpFailedRecipientException sfre)
             {
-                MailManager.Recipient.Data recipientException = new Recipient.Data();
-                recipientException.EMail = sfre.FailedRecipient.TrimStart('<').TrimEnd('>');
-                foreach (MailManager.Recipient.Data item in tempRecipientData)
+                MailManager.Recipient.Data failedRecipient = new Recipient.Data();
+                failedRecipient.EMail = sfre.FailedRecipient.TrimStart('<').TrimEnd('>');
+                foreach (MailManager.Recipient.Data item in recipients)
                 {
-                    if (item.EMail == recipientException.EMail)
+                    if (item.EMail == failedRecipient.EMail)
                     {
                         item.FailedReason = sfre.Message;
                     }
@@ -88,7 +88,7 @@ namespace MailManager.MailBox
             }
             catch (SmtpException se)
             {
-                foreach (MailManager.Recipient.Data item in tempRecipientData)
+                foreach (MailManager.Recipient.Data item in recipients)
                 {
                     item.FailedReason = se.Message;
                 }
@@ -96,7 +96,7 @@ namespace MailManager.MailBox
             }
             catch (Exception ex)
             {
-                foreach (MailManager.Recipient.Data item in tempRecipientData)
+                foreach (MailManager.Recipient.Data item in recipients)
                 {
                         item.FailedReason = ex.Message;
                     
@@ -113,7 +113,7 @@ namespace MailManager.MailBox
                     smtp.Dispose();
                 }
             }
-            return tempRecipientData;
+            return recipients;
         }
     }
 }
