@@ -226,23 +226,19 @@ namespace MailManager
                 //open the database connection
                 dataAccess.OpenConnection();
 
-                List<Mail> mail_data = new List<Mail>();
-                mail_data = dataAccess.CheckQueue(status);
+                List<Mail> mail_data = dataAccess.CheckQueue(status);
                 
                 Server.WriteToLogFile("List of PENDING mails recieved : " + mail_data.Count.ToString());
                 
-                int firstSuccessfulAttempt = 0;
+                int successfulMailCount = 0;
 
                 foreach (Mail data in mail_data)
                 {
                     //Store in Outbox
                     outBox.Mail = data;
 
-                    //Create new List of Recipients to process
-                    List<Recipient.Data> recipients = new List<Recipient.Data>();
-
-                    //Send Mail
-                    recipients = outBox.Send();
+                    //Send Mail and get the List of Recipients to process
+                    List<Recipient.Data> recipients = outBox.Send();
 
                     //Update the records into Recipients.
 
@@ -271,16 +267,16 @@ namespace MailManager
                     if (recipients.Count == successfulAttemptCount)
                     {
                         //Since this is successful attempt.
-                        firstSuccessfulAttempt += 1;
+                        successfulMailCount += 1;
                     }
                 }
 
-                //INFORM THE SERVER ABOUT TOT AL SUCCESSFUL ATTEMPTS
+                //INFORM THE SERVER ABOUT TOTAL SUCCESSFUL ATTEMPTS
                 if (mail_data.Count > 0)
                 {
-                    Server.WriteToLogFile("Successfully sent " + firstSuccessfulAttempt.ToString()
+                    Server.WriteToLogFile("Successfully sent " + successfulMailCount.ToString()
                                                 + " out of " + mail_data.Count.ToString() + " mails");
-                    if (firstSuccessfulAttempt != mail_data.Count)
+                    if (successfulMailCount != mail_data.Count)
                     {
                         Server.WriteToLogFile("Please check the Mail Recipient table to verify failure reason.");
                     }
@@ -340,16 +336,16 @@ namespace MailManager
         public void Start()
         {
             //Read the time interval
-            int timeOut = Convert.ToInt32(ConfigurationManager.AppSettings["LoopTime"].ToString());
+            int loopTime = Convert.ToInt32(ConfigurationManager.AppSettings["LoopTime"].ToString());
 
-            WriteToLogFile("Loop Time : " + timeOut.ToString());
+            WriteToLogFile("Loop Time : " + loopTime.ToString());
 
             try
             {
                 WriteToLogFile("Creating Timer");
-                TimeSpan TS = new TimeSpan(0, timeOut, 0); //Process every "configured time"
+                TimeSpan interval = new TimeSpan(0, loopTime, 0); //Process every "configured time"
                 TimeSpan initialInterval = new TimeSpan(0, 0, 5);
-                IntervalTimer = new Timer(IntervalTimer_Elapsed, null, initialInterval, TS);
+                IntervalTimer = new Timer(IntervalTimer_Elapsed, null, initialInterval, interval);
                 WriteToLogFile("Timer Created");
             }
             catch (Exception ex)
@@ -449,12 +445,10 @@ namespace MailManager
             if (!File.Exists(sFilePath))
             {
                 //create a new file. if it doesn't already exists
-                StreamWriter objStreamWriter = File.CreateText(sFilePath);
-                return objStreamWriter;
+                return File.CreateText(sFilePath);
             }
             //append mode
-            StreamWriter objStreamWriter1 = File.AppendText(sFilePath);
-            return objStreamWriter1;
+            return File.AppendText(sFilePath);
         }
 
     }
