@@ -260,8 +260,7 @@ namespace MailManager
         }
         public string DefaultValues(string Key)
         {
-            DataSet MailDataset = new DataSet();
-            MailDataset = MailTemplateSelById();
+            DataSet MailDataset = MailTemplateSelById();
             if (MailDataset != null && MailDataset.Tables.Count > 0)
             {
                 if (Key == "FROM")
@@ -299,9 +298,7 @@ namespace MailManager
         /// <returns></returns>
         internal List<Mail> CheckQueue(string status)
         {
-            List<Mail> mailList = new List<Mail>();
-            mailList = GetMailList(status);
-            return mailList;
+            return GetMailList(status);
         }
 
         /// <summary>
@@ -312,8 +309,7 @@ namespace MailManager
         private List<Mail> GetMailList(string status)
         {
 
-            DataSet MailHeaders = new DataSet();
-            MailHeaders = MailHeaderSelect(status);
+            DataSet MailHeaders = MailHeaderSelect(status);
             List<Data> datalist = new List<Data>();
             DataTable MailTable = new DataTable();
             if (MailHeaders.Tables.Count != 0)
@@ -346,10 +342,8 @@ namespace MailManager
                 List<Recipient.Data> TO = new List<Recipient.Data>();
                 List<Recipient.Data> CC = new List<Recipient.Data>();
                 List<Recipient.Data> BCC = new List<Recipient.Data>();
-                DataSet MailRecipients = new DataSet();
-                DataSet MailAttchment = new DataSet();
 
-                MailRecipients = MailRecipientSelect(obj.Header.Id);
+                DataSet MailRecipients = MailRecipientSelect(obj.Header.Id);
                 foreach (DataRow row in MailRecipients.Tables[0].Rows)
                 {
                     Recipient.Data data = new Recipient.Data();
@@ -371,17 +365,17 @@ namespace MailManager
                     }
                 }
                 List<MailBox.Attachment> Attachments = new List<MailBox.Attachment>();
-                MailAttchment = MailAttachmentSelect(obj.Header.Id);
-                foreach (DataRow row in MailAttchment.Tables[0].Rows)
+                DataSet MailAttachments = MailAttachmentSelect(obj.Header.Id);
+                foreach (DataRow row in MailAttachments.Tables[0].Rows)
                 {
-                    MailBox.Attachment attchment = new MailBox.Attachment();
+                    MailBox.Attachment attachment = new MailBox.Attachment();
 
                     if (row["ATTACHMENT_NAME"] != DBNull.Value)
-                        attchment.Name = row["ATTACHMENT_NAME"].ToString();
+                        attachment.Name = row["ATTACHMENT_NAME"].ToString();
 
                     if (row["ATTACHED_CONTENT"] != DBNull.Value)
-                        attchment.Content = (Byte[])(row["ATTACHED_CONTENT"]);
-                    Attachments.Add(attchment);
+                        attachment.Content = (Byte[])(row["ATTACHED_CONTENT"]);
+                    Attachments.Add(attachment);
 
                 }
 

@@ -145,8 +145,7 @@ namespace MailManager
             using (OracleCommand cmd = CreateCommand(sProcedureName))
             {
                 cmd.ExecuteNonQuery();
-                string s = cmd.Parameters["PO_RETCODE"].Value.ToString();
-                return s;
+                return cmd.Parameters["PO_RETCODE"].Value.ToString();
             }
         }
 
@@ -156,8 +155,7 @@ namespace MailManager
             {
                cmd.CommandTimeout = 2500;
                cmd.ExecuteNonQuery();
-               string s = cmd.Parameters["PO_RETCODE"].Value.ToString();
-               return s;
+               return cmd.Parameters["PO_RETCODE"].Value.ToString();
             }  
         }
 
