@@ -56,32 +56,32 @@ namespace MailManager.UserControl
 
         #region Events
 
-        protected void btnEmailToParty_Click(object sendere, EventArgs e)
+        protected void btnEmailToParty_Click(object sender, EventArgs e)
         {
-                Data d = new Data()
+                Data data = new Data()
                 {
                    CreatedBy = 1,
                    Date = DateTime.Now.ToString("dd-MMM-yyyy"),
                    Mail = new MailBox.Mail
                    {
-                      From = txtFromAddrress.Text.ToString(),
-                      Subject = txtSubject.Text.ToString(),
-                      Body = txtMessage.Text.ToString(),
+                      From = txtFromAddrress.Text,
+                      Subject = txtSubject.Text,
+                      Body = txtMessage.Text,
                    }
                 };
 
-            string To = txtToAddress.Text.ToString();
+            string To = txtToAddress.Text;
             string TrimTo = To.TrimEnd(',');
             string[] ToMail = TrimTo.Split(',');
 
-            string CC = txtCC.Text.ToString();
+            string CC = txtCC.Text;
             string TrimCC = CC.TrimEnd(',');
             string[] CCMail = TrimCC.Split(',');
 
-                d.Mail.To = ToRecipients(ToMail);
-                d.Mail.CC = ToRecipients(CCMail);
+                data.Mail.To = ToRecipients(ToMail);
+                data.Mail.CC = ToRecipients(CCMail);
                 
-                d.Mail.Status = "Pending";
+                data.Mail.Status = "Pending";
                 dtAttachments = (DataTable)this.ViewState["dtAttachments"];
                 List<MailManager.MailBox.Attachment> attachments = new List<MailManager.MailBox.Attachment>();
 
@@ -92,8 +92,8 @@ namespace MailManager.UserControl
                     attachment.Content = (byte[])item["Content"];
                     attachments.Add(attachment);
                 }
-                d.Mail.attachmentList = attachments;
-                Server server = new Server(d);
+                data.Mail.attachmentList = attachments;
+                Server server = new Server(data);
                 string result = server.SendToOutBox();
                 if (result != "Mail saved in outbox.")
                 {
@@ -213,7 +213,7 @@ namespace MailManager.UserControl
                     Label lblSNo = (Label)gvFileUpload.Rows[i].FindControl("lblSno");
 
                     hyLink.ID = lblSNo.Text + "AT" + randomNumber.ToString();
-                   hyLink.NavigateUrl = "/MailManagement/Download.ashx?file" + "=" + "ReportExport\\" + lblFile.Text;
+                   hyLink.NavigateUrl = "/MailManagement/Download.ashx?file=ReportExport\\" + lblFile.Text;
                     hyLink.Text = lblFile.Text + " ; ";
                     DLink.Controls.Add(hyLink);
 
@@ -233,8 +233,8 @@ namespace MailManager.UserControl
             string FileName = Path.GetFileName(flAttachments.PostedFile.FileName);
             FileName = FileName.Replace(" ", "");
 
-            string FilePath = Request.PhysicalApplicationPath + "ReportExport" + "\\" + FileName;
-            int I = 0;
+            string FilePath = Request.PhysicalApplicationPath + "ReportExport\\" + FileName;
+            int SNo = 0;
             if (flAttachments.FileContent.Length > 0)
             {
                 INC = (int)this.ViewState["INC"];
@@ -247,8 +247,8 @@ namespace MailManager.UserControl
                     dtAttachments = (DataTable)this.ViewState["dtAttachments"];
 
                     DataRow dr = dtAttachments.NewRow();
-                    I = INC + 1;
-                    dr["SNo"] = I;
+                    SNo = INC + 1;
+                    dr["SNo"] = SNo;
                     dr["File Name"] = FileName;
                     dr["Attachment Time"] = DateTime.Now.ToString("dd-MMM-yy HH:mm:ss");
                     dr["File Path"] = FilePath;
@@ -264,7 +264,7 @@ namespace MailManager.UserControl
                     gvFileUpload.DataSource = dtAttachments;
                     gvFileUpload.DataBind();
                     this.ViewState["dtAttachments"] = dtAttachments;
-                    this.ViewState["INC"] = I;
+                    this.ViewState["INC"] = SNo;
 
                     flAttachments.FileContent.Dispose();
                     flAttachments.FileContent.Flush();
@@ -286,7 +286,7 @@ namespace MailManager.UserControl
             string[] SizeSuffixes = { "bytes", "KB", "MB", "GB", "TB", "PB", "EB", "ZB", "YB" };
 
             int mag = 0;
-            decimal adjustedSize = (decimal)value;
+            decimal adjustedSize = value;
 
             while (Math.Round(adjustedSize / 1024) >= 1)
             {
